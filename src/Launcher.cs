@@ -424,7 +424,7 @@ internal partial class Launcher : Form
         mods = true; scale = 3; api = 1; vsync = true; vignette = true; nopost = true; fov = 100; // shipped default
         // Files are found beside the executable whatever the working directory.
         dir = AppDomain.CurrentDomain.BaseDirectory; // fixed while Explorer or NSIS passes another cwd
-        Text = "Shadow of Rome Recompiled " + ver;
+        Text = "Shadow of Rome Recompiled " + Version;
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         FormBorderStyle = FormBorderStyle.None;
         // A 34 px band for the drawn title bar sits above the 540 px content; Hit subtracts it.
@@ -436,7 +436,7 @@ internal partial class Launcher : Form
 
         // The fire updates even when minimized or with ash off. Ash steps and repaints only when
         // it can be seen.
-        t.Tick += delegate { UpdateFire(); if (WindowState != FormWindowState.Minimized && UseAsh) { StepAsh(); Invalidate(); } };
+        t.Tick += AshTick;
 
         t.Start();
         MaximizeBox = false;
@@ -475,66 +475,27 @@ internal partial class Launcher : Form
             debug11Boxes[i] = new Rectangle(90, 126 + i * 31, 330, 31);   // eleven flags
 
         // Dragging the title bar outside its buttons moves the window.
-        MouseDown += delegate (object s, MouseEventArgs e) {
-            // A mouse button being assigned goes there first.
-            if (MouseAssigns(e)) return;
-            // Sending a caption click to the borderless window lets Windows move it as if its
-            // title bar were dragged.
-            if (e.Button == MouseButtons.Left && e.Y < TitleH && TitleButton(e.Location) < 0) { ReleaseCapture(); SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero); }
-        };
+        MouseDown += DragDown;
 
-        MouseUp += delegate (object s, MouseEventArgs e) { eatClick = false; };
+        MouseUp += ClearEat;
 
         // The title buttons and the switches light up under the mouse.
-        MouseLeave += delegate (object s, EventArgs e) { if (titleHover >= 0) { titleHover = -1; Invalidate(); } };
-        MouseMove += delegate (object s, MouseEventArgs e) { int h = TitleButton(e.Location); if (h != titleHover) { titleHover = h; Invalidate(); } };
-        MouseMove += delegate (object s, MouseEventArgs e) { int h = SwitchAt(e.Location); if (h != switchHover) { switchHover = h; Cursor = h >= 0 ? Cursors.Hand : Cursors.Default; Invalidate(); } };
+        MouseLeave += TitleLeave;
+        MouseMove += TitleMove;
+        MouseMove += SwitchMove;
         // The hovered row also becomes the selection, unless a key is being assigned.
-        MouseMove += delegate (object s, MouseEventArgs e)
-        {
-            int h = Hit(e.Location);
-            // The hover still updates during a capture, but the selection does not move.
-            if (h != hover) { hover = h; if (h >= 0 && capture < 0) sel = h; Invalidate(); }
-        };
+        MouseMove += ItemMove;
 
         // The wheel can be assigned; on the Controls screen it scrolls the list.
-        MouseWheel += delegate (object s, MouseEventArgs e) { if (WheelAssigns(e)) return; if (page == 6 && capture < 0) MapScroll(e.Delta > 0 ? -1 : 1); };
+        MouseWheel += WheelMove;
         // The controller keeps polling, because its buttons arrive nowhere else.
         var pad = new Timer { Interval = 30 };
 
-        pad.Tick += delegate { PollPad(); };
+        pad.Tick += PadTick;
 
         pad.Start();
         // A click goes to the title buttons, the switches or the rows.
-        MouseClick += delegate (object s, MouseEventArgs e) {
-            if (eatClick) { eatClick = false; return; }  // the half of a drag that ends here
-            int b = TitleButton(e.Location);
-            if (b == 0) { WindowState = FormWindowState.Minimized; return; }
-            if (b == 1) { Close(); return; }
-            // The two switches: menu sounds and falling ash.
-            int w = SwitchAt(e.Location);
-            if (w >= 0)
-            {
-                // The two switches save at once, with no APPLY step.
-                if (w == 0) { liveSnd = !liveSnd; WriteIni("menu_sounds", liveSnd ? "1" : "0"); }
-                else { liveAsh = !liveAsh; WriteIni("background", liveAsh ? "1" : "0"); }
-                Invalidate(); return;
-            }
-            int h = Hit(e.Location);
-            if (h < 0) return;
-            if (page == 1) ChooseGraphics(h, e.Button == MouseButtons.Right ? -1 : 1);
-            else if (page == 6) ClickMap(h, e.X);
-            else if (page >= 2)
-            {
-                Rectangle vr = valueRects[h];
-                // A click left of the value's middle steps back. toggleDir returns to 1
-                // afterwards, so keys always step forward.
-                toggleDir = vr.Width > 0 && e.X >= vr.X - 10 && e.X < vr.X + vr.Width / 2 ? -1 : 1;
-                ChooseSmall(h);
-                toggleDir = 1;
-            }
-            else Choose(h);
-        };
+        MouseClick += ClickUp;
 
         KeyDown += OnKey;
     }
@@ -611,4 +572,38 @@ internal partial class Launcher : Form
     private bool SavedFull { get { string v = ReadIni("display"); return v == "fullscreen" || v == "full"; } }
     private bool SavedMods { get { return ReadIni("mods") != "0"; } }
     private bool SavedTexDump { get { return ReadIni("texdump") == "1"; } }
+    private bool SavedReshade { get { return ReadIni("reshade") == "1"; } }
+    // The rest of the Graphics page; an unset or invalid value gives the shipped default.
+    private bool Saved60 { get { return ReadIni("framerate") != "50"; } }
+    private bool SavedVsync { get { return ReadIni("vsync") != "0"; } }
+    private int SavedSharp { get { int v; return int.TryParse(ReadIni("sharpness"), out v) && v >= 0 && v <= 2 ? v : 0; } }
+    private bool SavedFxaa { get { return ReadIni("antialiasing") == "fxaa"; } }
+    private bool SavedOsd { get { return ReadIni("osd") == "1"; } }
+    private bool SavedVignette { get { return ReadIni("vignette") != "0"; } }
+    private bool SavedNoPost { get { return ReadIni("nopost") != "0"; } }
+    private int SavedFov { get { int v; return int.TryParse(ReadIni("fov"), out v) && Array.IndexOf(Fovs, v) >= 0 ? v : 100; } }
+    // The Controls page.
+    private bool SavedSwap { get { return ReadIni("swap") == "1"; } }
+    private bool SavedInvY { get { return ReadIni("invert_y") == "1"; } }
+    private bool SavedInvX { get { return ReadIni("invert_x") == "1"; } }
+    private bool SavedMouseLook { get { return ReadIni("mouse_look") != "0"; } }
+    private int SavedMouseSpeed { get { int v; return int.TryParse(ReadIni("mouse_speed"), out v) && v >= 1 && v <= 10 ? v : 5; } }
+    private bool SavedMouseInvY { get { return ReadIni("mouse_invert_y") == "1"; } }
+    private int SavedToggle { get { int v; return int.TryParse(ReadIni("toggle"), out v) && v >= 0 && v < ToggleNames.Length ? v : 0; } }
+
+    // An earlier ReShade layer kept a private copy beside the game, registered as a Vulkan implicit layer
+    // by the path of its manifest; both go. "" when nothing is left, else what to delete by hand.
+    private string RemoveOldReshadeCopy()
+    {
+        string copy = Path.Combine(dir, "reshade-layer"), manifest = Path.Combine(copy, "ReShade64.json"), left = "";
+        try
+        {
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Khronos\Vulkan\ImplicitLayers", true))
+                if (k != null && k.GetValue(manifest) != null) k.DeleteValue(manifest);
+        }
+        catch (Exception) { left = "THE VALUE " + manifest + " IN HKEY_CURRENT_USER\\SOFTWARE\\KHRONOS\\VULKAN\\IMPLICITLAYERS"; }
+        try { if (Directory.Exists(copy)) Directory.Delete(copy, true); }
+        catch (Exception) { left += (left != "" ? " AND " : "") + "THE FOLDER " + copy; }
+        return left == "" ? "" : "AN OLD RESHADE COPY IS STILL THERE  ·  DELETE " + left;
+    }
 }

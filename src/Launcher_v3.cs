@@ -49,6 +49,73 @@ internal partial class Launcher : Form {
       Spaced(g,latin[e]+(note!=""?"  ·  "+note:""),latinFont,active?dimGold:ashText,box.X+8,box.Y+29,2);
     }
   }
+  // the toggle rows of a small page; the last two rows are APPLY and BACK
+  private int ApplyRow { get { return PageItems.Length-2; } }
+  private bool IsToggle(int row) { return page==4?row>=2 && row<=8:page==2?row<=3:row<ApplyRow; }
+  private string ToggleLabel(int t) { return ToggleNames[t]; }
+  private bool SmallChanged { get {
+    if(page==2) return full!=SavedFull || bgmVol!=ReadGameVol("bgm") || seVol!=ReadGameVol("se") || smooth!=SavedSmooth;
+    if(page==7) return vu1Eng!=SavedVu1 || timings!=SavedTimings || upFix!=SavedUpFix;
+    if(page==5) return DebugChanged;
+    if(page==3) return mods!=SavedMods || reshade!=SavedReshade || texDump!=SavedTexDump;
+    return swap!=SavedSwap || invY!=SavedInvY || invX!=SavedInvX || mouseLook!=SavedMouseLook || mouseSpeed!=SavedMouseSpeed || mouseInvY!=SavedMouseInvY || toggleBtn!=SavedToggle;
+  } }
+  private string SmallDescribe(int row) {
+    if(row==ApplyRow) return SmallChanged?"SAVE FOR THE NEXT PLAY":"NOTHING CHANGED";
+    if(row==ApplyRow+1) return SmallChanged?"WITHOUT SAVING":"";
+    if(page==4 && row<=1) { int n=row==0?keysChanged:padChanged; return n==0?"AS STANDARD":n+" CHANGED"; }
+    return "";
+  }
+  // a toggle steps by toggleDir; the other rows open a page, save or leave
+  private void ChooseSmall(int row) {
+    PlayClick();
+    sel=row;
+    int d=toggleDir;
+    if(IsToggle(row)) {
+      if(page==2) { if(row==0) full=!full; else if(row==1) bgmVol=(bgmVol+d+11)%11; else if(row==2) seVol=(seVol+d+11)%11; else smooth=!smooth; }
+      else if(page==7) { if(row==0) vu1Eng=(vu1Eng+d+3)%3; else if(row==1) timings=!timings; else upFix=(upFix+d+UpNames.Length)%UpNames.Length; }
+      else if(page==5) dbg[row]=!dbg[row];
+      else if(page==3) { if(row==0) mods=!mods; else if(row==1) reshade=!reshade; else texDump=!texDump; }
+      else if(row==2) swap=!swap;
+      else if(row==3) invY=!invY;
+      else if(row==4) invX=!invX;
+      else if(row==5) mouseLook=!mouseLook;
+      else if(row==6) mouseSpeed=(mouseSpeed-1+d+10)%10+1;
+      else if(row==7) mouseInvY=!mouseInvY;
+      else toggleBtn=(toggleBtn+d+ToggleNames.Length)%ToggleNames.Length;
+      Invalidate();
+    }
+    else if(page==4 && row<=1) OpenMap(row==1);
+    else if(page==2 && row==4) { page=7; vu1Eng=SavedVu1; timings=SavedTimings; upFix=SavedUpFix; sel=0; hover=-1; message=""; Invalidate(); }
+    else if(page==2 && row==5) { OpenDebug(); debugFromOptions=true; }
+    else if(row==ApplyRow && SmallChanged) {
+      string name=page==2?"OPTIONS":page==3?"MODS":page==4?"CONTROLS":page==5?"DEBUG":"SPEED TESTS";
+      try {
+        if(page==2) { WriteIni("display",full?"fullscreen":"window"); WriteGameVols(bgmVol,seVol); WriteIni("smoothaudio",smooth?"1":"0"); }
+        else if(page==7) { WriteIni("vu1engine",vu1Eng==0?"nostro":vu1Eng==2?"confronto":"pcsx2"); WriteIni("timings",timings?"1":"0"); WriteIni("upscalefix",upFix.ToString()); }
+        else if(page==5) { for(int i=0;i<DKeys.Length;i++) WriteIni(DKeys[i],dbg[i]?"1":"0"); }
+        else if(page==3) { WriteIni("mods",mods?"1":"0"); WriteIni("reshade",reshade?"1":"0"); WriteIni("texdump",texDump?"1":"0"); }
+        else {
+          WriteIni("swap",swap?"1":"0"); WriteIni("invert_y",invY?"1":"0"); WriteIni("invert_x",invX?"1":"0"); WriteIni("mouse_look",mouseLook?"1":"0");
+          WriteIni("mouse_speed",mouseSpeed.ToString()); WriteIni("mouse_invert_y",mouseInvY?"1":"0"); WriteIni("toggle",toggleBtn.ToString());
+        }
+      } catch(Exception) {
+        message="COULD NOT SAVE THE SETTINGS  ·  THE FOLDER MAY BE READ-ONLY: MOVE THE GAME TO DOCUMENTS";
+        Invalidate();
+        return;
+      }
+      Back(name+" SAVED  ·  USED FROM THE NEXT PLAY");
+    }
+    else Back(row==ApplyRow+1 && SmallChanged?"NOT SAVED  ·  THE VALUES STAY AS THEY WERE":"");
+  }
+  private void OnSmallKey(KeyEventArgs e) {
+    int n=PageItems.Length;
+    if(e.KeyCode==Keys.Down) { sel=(sel+1)%n; Invalidate(); }
+    else if(e.KeyCode==Keys.Up) { sel=(sel+n-1)%n; Invalidate(); }
+    else if((e.KeyCode==Keys.Left || e.KeyCode==Keys.Right) && IsToggle(sel)) { toggleDir=e.KeyCode==Keys.Left?-1:1; ChooseSmall(sel); toggleDir=1; }
+    else if(e.KeyCode==Keys.Return || e.KeyCode==Keys.Space || e.KeyCode==Keys.X) ChooseSmall(sel);
+    else if(e.KeyCode==Keys.Escape) ChooseSmall(ApplyRow+1);
+  }
   private string ClosedMessage(int code) {
     return "THE GAME CLOSED RIGHT AWAY (ERROR "+code+")  ·  "+(SavedGpu?"SET GRAPHICS TO PROCESSOR OR CHOOSE YOUR DISC AGAIN":"PRESS PLAY AND CHOOSE YOUR DISC AGAIN");
   }
@@ -57,6 +124,27 @@ internal partial class Launcher : Form {
     if(sel==0 && !GpuInstalled) return "THE VIDEO CARD FILE (SOR-GS.DLL) IS MISSING  ·  DOWNLOAD THE PACKAGE AGAIN";
     else if(sel==8) return PostHint;
     return sel==1 && useGpu?"HIGHER IS SHARPER  ·  IF THE GAME SLOWS DOWN, CHOOSE A LOWER ONE":"";
+  }
+  // the Graphics page opens with the saved values
+  private void OpenGraphics() {
+    page=1;
+    useGpu=SavedGpu; api=SavedApi; scale=SavedScale; wide=SavedWide; hz60=Saved60; vsync=SavedVsync;
+    sharp=SavedSharp; fxaa=SavedFxaa; showOsd=SavedOsd; vignette=SavedVignette; nopost=SavedNoPost; fov=SavedFov;
+    sel=0; hover=-1; message=Hint();
+    Invalidate();
+  }
+  // whether the page differs from the saved values
+  private bool Changed { get {
+    return useGpu!=SavedGpu || api!=SavedApi || scale!=SavedScale || wide!=SavedWide || hz60!=Saved60 || vsync!=SavedVsync
+      || sharp!=SavedSharp || fxaa!=SavedFxaa || showOsd!=SavedOsd || vignette!=SavedVignette || nopost!=SavedNoPost || fov!=SavedFov;
+  } }
+  // leaves a page for the one it was opened from, on the row that opened it
+  private void Back(string why) {
+    int from=page;
+    page=from==7 || (from==5 && debugFromOptions)?2:0;
+    sel=page==2?(from==7?4:5):from==2?1:from==1?2:from==4?3:from==3?4:0;
+    hover=-1; message=why;
+    Invalidate();
   }
   // one step left (-1) or right (+1) on a Graphics row
   private void Step(int row,int d) {
@@ -165,6 +253,23 @@ internal partial class Launcher : Form {
   private string Serial { get { return CurrentDisc.Serial; } }
   // the textures folder: the game folder's textures\<serial>
   private string TexDir { get { return Path.Combine(dir,"textures",Serial); } }
+  // moves each file of TexDir's dumps folder into the folder of the first pack whose pattern takes it;
+  // 0 when sorted, 1 when there is no dumps folder or a file could not be moved
+  private int SortDumps() {
+    string dumps=Path.Combine(TexDir,"dumps");
+    if(!Directory.Exists(dumps)) return 1;
+    int failed=0;
+    for(int p=0;p<Packs.GetLength(0);p++)
+      foreach(string f in Directory.GetFiles(dumps,Packs[p,1])) {
+        try {
+          string to=Path.Combine(TexDir,Packs[p,0],Path.GetFileName(f));
+          Directory.CreateDirectory(Path.GetDirectoryName(to));
+          if(File.Exists(to)) File.Delete(to);
+          File.Move(f,to);
+        } catch(Exception) { failed++; }
+      }
+    return failed==0?0:1;
+  }
   private string Exe { get { return Path.Combine(dir,CurrentDisc.ExeName); } }
   // the disc's folder beside the game's folder when it holds the program, otherwise inside it
   private string Disco { get { string p=System.IO.Path.GetFullPath(System.IO.Path.Combine(dir,"..\\"+CurrentDisc.DiscoName)); return System.IO.File.Exists(System.IO.Path.Combine(p,CurrentDisc.ElfName))?p:System.IO.Path.Combine(dir,CurrentDisc.DiscoName); } }

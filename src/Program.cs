@@ -23,8 +23,8 @@ internal partial class Launcher : Form
     const string UsaElfSha1 = "81f3edb4fa877ce9dedc8d23b20f6a8265c2e055";
     const string CodeSha1 = "2f4875d1b072d591578a7b04c980e9aaab8e66e8";
     const int SectorListsFrom = 3519136, SectorListsTo = 3524784;
-    static readonly string[] Items = { "NEW GAME", "KEY BINDINGS", "GAMEPAD BINDINGS", "OPTIONS", "DEBUG", "AUDIO", "GRAPHICS", "MODS", "UPDATES", "QUIT" };
-    static readonly string[] Latin = { "INFINITUM", "ORDO_CLAVIS", "ORDO_PALUM", "OPTIONES", "TEST", "AUDIO", "SPECTACULUM", "MODA", "NOVA", "EXI" };
+    static readonly string[] Items = { "NEW GAME", "OPTIONS", "GRAPHICS", "CONTROLS", "MODS", "QUIT" };
+    static readonly string[] Latin = { "INFINITUM", "OPTIONES", "SPECTACULUM", "IMPERIVM", "MODA", "EXI" };
 
     const int TitleH = 34;
     static readonly bool[] Ready = new bool[Items.Length];
@@ -33,19 +33,19 @@ internal partial class Launcher : Form
 
     int page = 0;
 
-    static readonly string[] OItems = { "MOUSE LOOK", "MOUSE SPEED", "MOUSE BUTTON", "INVERT MOUSE Y", "INVERT TURNING", "PAD GUIDE", "TOP FADE", "NATIVE SHADOWS", "SPLIT SCREEN", "BGM VOLUME", "SE VOLUME", "MENU SOUNDS" };
-    static readonly string[] OLatin = { "OCULUS_VERTENDI", "VELOCITAS", "BOTULUS", "INVERTE_Y", "INVERTE_VERTENDO", "INDEX", "INFINITIO", "UMBRAE", "SPLIT", "BGM", "SE", "SONI" };
+    static readonly string[] OItems = { "DISPLAY", "BGM VOLUME", "SE VOLUME", "SMOOTH AUDIO", "SPEED TESTS", "DEBUG", "APPLY", "BACK" };
+    static readonly string[] OLatin = { "FENESTRA", "BGM", "SE", "SONI", "PROBATIO", "INSPECTIO", "CONFIRMA", "REDI" };
 
-    static readonly string[] MItems = { "NAMED JOBS", "HANDPLACED WORK", "PROCESSIONALS", "HORSED WORK", "PEDESTRIANS", "CRATES AND BRIDGE WORK", "STATIONARY WORK", "MEN BETWEEN JOBS", "EASTERN WORK", "ROWS ALONG THE FLOW", "GROUPS ON THE PROMENADE", "PERFORMERS AND SALES", "COMPANIONS", "CITY SOLDIERS", "RIVERMEN AND FISHERS", "KNOWN FACES", "OTHER WORKERS", "ROMAN TRADE", "OTHER HORSED MEN", "ARMOUR AND SHIELDS", "THE REST" };
-    static readonly string[] MLatin = { "NOMINATI", "MANUI", "PROCESSIO", "EQUUS", "PEDES", "ARCARIUS", "STATIO", "VACUI", "ORIENS", "FILA", "TURBA", "THERMAE", "COMITES", "MANIPULARES", "FLUVIUS", "NOTI", "OPERARII", "ROMA", "CUNCTI", "LORICA", "RELIQUUM" };
+    static readonly string[] MItems = { "MODS", "RESHADE", "TEXTURE DUMP", "APPLY", "BACK" };
+    static readonly string[] MLatin = { "MODA", "FUCUS", "EXEMPLA", "CONFIRMA", "REDI" };
 
-    static readonly string[] TItems = { "OFFICIAL RELEASES", "RECOMPILED RELEASES", "CACHED FILES" };
-    static readonly string[] TLatin = { "COMMENTARII", "RECOMPILATA", "ARCA" };
-    static readonly string[] CItems = { "UP TO DATE", "MIRROR UNREACHABLE", "UPDATE CHECK OFF", "HAS TO RESTART", "OFFICIALLY RELEASED" };
-    static readonly string[] CLatin = { "SOLUTUM", "ABSENS", "NULLA", "REDUCE", "EDITUM" };
-    static readonly string[] DItems = { "ENGINE PANEL", "MODDING", "WIREFRAME VIEW", "FREE CAMERA", "BLACK BOX", "HOTSPOT MAP", "WIDE VIEW", "ACTOR LIST", "REGIONS + GRID", "TIME IN FRAMES" };
-    static readonly string[] DLatin = { "PANELLUM", "MODA", "FIL", "CAMERA", "TABULA", "POSITA", "LATITUDO", "AGENTES", "PORTA", "TEMPORA" };
-    static readonly string[] DKeys = { "F12", "F6", "F7", "F8", "F9", "F10", "F11", "F-", "F-", "G-" };
+    static readonly string[] TItems = { "VU1 ENGINE", "TIMINGS", "UPSCALE FIX", "APPLY", "BACK" };
+    static readonly string[] TLatin = { "MACHINA", "TEMPORA", "CORRECTIO", "CONFIRMA", "REDI" };
+    static readonly string[] CItems = { "KEYBOARD", "CONTROLLER", "BUTTONS", "VERTICAL", "HORIZONTAL", "MOUSE LOOK", "MOUSE SPEED", "INVERT MOUSE Y", "TOGGLE", "APPLY", "BACK" };
+    static readonly string[] CLatin = { "CLAVES", "MANVS", "BOTULUS", "VERTICALIS", "INVERTE_VERTENDO", "OCULUS_VERTENDI", "VELOCITAS", "INVERTE_Y", "VICES", "CONFIRMA", "REDI" };
+    static readonly string[] DItems = { "MODDING", "BLACK BOX", "HOTSPOT MAP", "WIDE VIEW", "REGIONS + GRID", "TIME IN FRAMES", "FREE CAMERA", "WIREFRAME VIEW", "ENGINE PANEL", "ACTOR LIST", "APPLY", "BACK" };
+    static readonly string[] DLatin = { "MODA", "TABULA", "POSITA", "LATITUDO", "PORTA", "TEMPORA", "CAMERA", "FIL", "PANELLUM", "AGENTES", "CONFIRMA", "REDI" };
+    static readonly string[] DKeys = { "F6", "F9", "F10", "F11", "F-", "G-", "F8", "F7", "F12", "A-" };
     static readonly string[] DCheats;
     readonly bool[] dbg;
     int armed;
@@ -85,7 +85,6 @@ internal partial class Launcher : Form
     int fov;
 
     readonly string dir;
-    readonly Rectangle[] menuBoxes, debugPageBoxes, graphicsBoxes, debugBoxes, debug11Boxes;
     readonly Font titleFont, subFont, subFont2, itemFont, latinFont, smallFont, valueFont;
     readonly Image logo;
     static readonly Color Gold, Bone, Ash, AshText;
@@ -94,7 +93,6 @@ internal partial class Launcher : Form
     static readonly string[,] Packs;
     static readonly string[] ToggleNames;
     int modTextures, modFilms;
-    DateTime modsCountedAt;
 
     int updateState;
     string latestUrl, latestVersion;
@@ -103,7 +101,7 @@ internal partial class Launcher : Form
 
     static readonly StringFormat Typo;
     static readonly Random rnd;
-    readonly Flake[] Cinders;
+    readonly Flake[] Cinders = new Flake[80];
     static readonly Random noise;
     static readonly IntPtr TickSound, ClickSound;
     int lastTickMs, lastSel, lastPage, lastScroll;
@@ -111,8 +109,69 @@ internal partial class Launcher : Form
     static GraphicsPath romePath;
     IntPtr fireOut;
     bool firePlaying;
-    int titleHover, switchHover;
+    int titleHover = -1, switchHover = -1;
     static readonly string[] FirstStartIni;
+
+    static Launcher() {
+        for (int i = 0; i < Ready.Length; i++) Ready[i] = true;
+        Gold = Color.FromArgb(201, 162, 92); Bone = Color.FromArgb(240, 217, 168);
+        Ash = Color.FromArgb(110, 96, 80); AshText = Color.FromArgb(110, 90, 50);
+        Typo = TypoWithSpaces();
+        rnd = new Random(); noise = new Random();
+        TickSound = MakeSound(18, t => Math.Sin(2 * Math.PI * 2200 * t) * Math.Exp(-t * 250) * 0.25);
+        ClickSound = MakeSound(45, t => (Math.Sin(2 * Math.PI * 900 * t) + 0.5 * Math.Sin(2 * Math.PI * 1800 * t)) * Math.Exp(-t * 90) * 0.3);
+        FirstStartIni = new[] { "graphics=gpu", "api=1", "scale=3", "vsync=1", "vignette=1", "nopost=1", "fov=100", "mods=1", "menu_sounds=1", "background=1" };
+
+        GItems = new[] { "RENDERER", "RESOLUTION", "SHARPNESS", "ANTIALIASING", "SCREEN", "FRAME RATE", "VSYNC", "FPS COUNTER", "LOOK", "FIELD OF VIEW", "APPLY", "BACK" };
+        GLatin = new[] { "PICTOR", "MAGNITUDO", "ACIES", "LENITAS", "FORMA", "CELERITAS", "CONCORDIA", "NUMERUS", "ASPECTUS", "CAMPUS", "CONFIRMA", "REDI" };
+        Scales = new[] { 1, 2, 3, 4, 5, 6, 7, 8 };
+        ScreenNames = new[] { "4:3", "16:9", "21:9" };
+        Fovs = new[] { 100, 110, 120, 130 };
+
+        // Upscale-fix presets, parallel: half-pixel offset, native scaling, round sprite, merge sprite, bilinear.
+        UpNames = new[] { "OFF", "NORMAL", "SPECIAL", "AGGRESSIVE", "NATIVE", "NATIVE+", "FULL" };
+        UpHp = new[] { "", "1", "2", "3", "4", "5", "4" };
+        UpNs = new[] { "", "0", "0", "0", "1", "1", "1" };
+        UpRs = new[] { "", "", "", "", "", "", "1" };
+        UpMs = new[] { "", "", "", "", "", "", "1" };
+        UpBl = new[] { "", "", "", "", "", "", "1" };
+        GameDiscs = new[] {
+            new GameDisc("SLES-52950", "SLES_529.50", "game-eu.exe", "disc-eu", ElfSha1, "EUROPEAN"),
+            new GameDisc("SLUS-20902", "SLUS_209.02", "game-us.exe", "disc-us", UsaElfSha1, "AMERICAN") };
+        // The texture packs under TexDir: { folder, file-name pattern of the dumps it takes }.
+        Packs = new string[,] { { "replacements", "*.png" }, { "replacements", "*.dds" } };
+        DCheats = new[] { "modding", "blackbox", "hotspots", "wideview", "regions", "frames", "", "", "", "" };
+
+        MapNames = new[] { "CROSS", "CIRCLE", "SQUARE", "TRIANGLE", "L1", "R1", "L2", "R2", "SELECT", "START", "L3", "R3", "UP", "DOWN", "LEFT", "RIGHT",
+            "LSTICK_UP", "LSTICK_DOWN", "LSTICK_LEFT", "LSTICK_RIGHT", "WALK", "RSTICK_LEFT", "RSTICK_RIGHT", "RSTICK_UP" };
+        MapItems = new[] { "CROSS", "CIRCLE", "SQUARE", "TRIANGLE", "L1", "R1", "L2", "R2", "SELECT", "START", "L3", "R3", "D-PAD UP", "D-PAD DOWN", "D-PAD LEFT", "D-PAD RIGHT",
+            "MOVE FORWARD", "MOVE BACK", "MOVE LEFT", "MOVE RIGHT", "WALK", "LOOK LEFT", "LOOK RIGHT", "LOOK UP" };
+        MapLatin = new[] { "CRUX", "CIRCULUS", "QUADRATUM", "TRIANGULUM", "LAEVA_I", "DEXTRA_I", "LAEVA_II", "DEXTRA_II", "DELIGE", "INCIPE", "LAEVA_III", "DEXTRA_III", "SURSUM", "DEORSUM", "SINISTRORSUM", "DEXTRORSUM",
+            "PROGREDERE", "REGREDERE", "AD_LAEVAM", "AD_DEXTRAM", "AMBULA", "SPECTA_LAEVAM", "SPECTA_DEXTRAM", "SPECTA_SURSUM" };
+        KeyDefaults = new[] { "SPACE", "C", "J", "K", "Q", "E", "R", "F", "TAB", "ENTER", "X", "V", "UP", "DOWN", "LEFT", "RIGHT",
+            "W", "S", "A", "D", "LEFT_SHIFT", "KP_4", "KP_6", "KP_8" };
+        ToggleNames = new[] { "OFF", "CROSS", "CIRCLE", "SQUARE", "TRIANGLE", "L1", "R1", "L2", "R2" };
+        PadNames = new[] { "A", "B", "X", "Y", "LB", "RB", "LT", "RT", "BACK", "START", "LS", "RS", "DPAD_UP", "DPAD_DOWN", "DPAD_LEFT", "DPAD_RIGHT" };
+        PadLabels = new[] { "A", "B", "X", "Y", "LB", "RB", "LT", "RT", "BACK", "START", "LS", "RS", "D-PAD UP", "D-PAD DOWN", "D-PAD LEFT", "D-PAD RIGHT" };
+        PadPlaces = new[] { "BOTTOM FACE BUTTON", "RIGHT FACE BUTTON", "LEFT FACE BUTTON", "TOP FACE BUTTON", "LEFT BUMPER", "RIGHT BUMPER", "LEFT TRIGGER", "RIGHT TRIGGER",
+            "LEFT OF THE MIDDLE", "RIGHT OF THE MIDDLE", "PRESS THE LEFT STICK", "PRESS THE RIGHT STICK", "D-PAD", "D-PAD", "D-PAD", "D-PAD" };
+        PadXInput = new[] { 0x1000, 0x2000, 0x4000, 0x8000, 0x0100, 0x0200, 1 << 16, 1 << 17, 0x0020, 0x0010, 0x0040, 0x0080, 0x0001, 0x0002, 0x0004, 0x0008 };
+        MapRowSlots = new[] { "", "", "", "", "", "", "", "RESET", "APPLY", "BACK" };
+
+        // Set-1 scancodes from 0x01 on, then the rest with the extended ones as 0x100 + code.
+        ScanNames = new Dictionary<int, string>();
+        string[] plain = ("ESCAPE 1 2 3 4 5 6 7 8 9 0 MINUS EQUAL BACKSPACE TAB Q W E R T Y U I O P LEFT_BRACKET RIGHT_BRACKET ENTER LEFT_CONTROL"
+            + " A S D F G H J K L SEMICOLON APOSTROPHE GRAVE_ACCENT LEFT_SHIFT BACKSLASH Z X C V B N M COMMA PERIOD SLASH RIGHT_SHIFT KP_MULTIPLY LEFT_ALT SPACE CAPS_LOCK"
+            + " F1 F2 F3 F4 F5 F6 F7 F8 F9 F10 PAUSE SCROLL_LOCK KP_7 KP_8 KP_9 KP_SUBTRACT KP_4 KP_5 KP_6 KP_ADD KP_1 KP_2 KP_3 KP_0 KP_DECIMAL").Split(' ');
+        for (int i = 0; i < plain.Length; i++) ScanNames[1 + i] = plain[i];
+        int[] codes = { 0x56, 0x57, 0x58, 0x11C, 0x11D, 0x135, 0x137, 0x138, 0x145, 0x147, 0x148, 0x149, 0x14B, 0x14D, 0x14F, 0x150, 0x151, 0x152, 0x153, 0x15B, 0x15C, 0x15D };
+        string[] names = "WORLD_2 F11 F12 KP_ENTER RIGHT_CONTROL KP_DIVIDE PRINT_SCREEN RIGHT_ALT NUM_LOCK HOME UP PAGE_UP LEFT RIGHT END DOWN PAGE_DOWN INSERT DELETE LEFT_SUPER RIGHT_SUPER MENU".Split(' ');
+        for (int i = 0; i < codes.Length; i++) ScanNames[codes[i]] = names[i];
+        KeyWords = new Dictionary<string, string> {
+            { "MOUSE_LEFT", "LEFT CLICK" }, { "MOUSE_RIGHT", "RIGHT CLICK" }, { "MOUSE_MIDDLE", "MIDDLE CLICK" }, { "MOUSE_X1", "MOUSE BACK" }, { "MOUSE_X2", "MOUSE FORWARD" },
+            { "WHEEL_UP", "SCROLL UP" }, { "WHEEL_DOWN", "SCROLL DOWN" }, { "ESCAPE", "ESC" }, { "LEFT_CONTROL", "LEFT CTRL" }, { "RIGHT_CONTROL", "RIGHT CTRL" },
+            { "KP_MULTIPLY", "NUM *" }, { "KP_SUBTRACT", "NUM -" }, { "KP_ADD", "NUM +" }, { "KP_DECIMAL", "NUM ." }, { "KP_DIVIDE", "NUM /" }, { "WORLD_2", "< >" } };
+    }
 
     static string[] KeyStart {
         get {
@@ -143,14 +202,14 @@ internal partial class Launcher : Form
     readonly string[] mapKeys, savedKeys, mapPads, savedPads;
     static readonly Dictionary<int, string> ScanNames;
     static readonly Dictionary<string, string> KeyWords;
-    static readonly string[] MouseKeys = { "MOUSE_LEFT", "MOUSE_RIGHT", "MOUSE_MIDDLE", "MOUSE_X1", "MOUSE_X2" };
+    static readonly string[] MouseKeys = { "MOUSE_LEFT", "MOUSE_RIGHT", "MOUSE_MIDDLE", "MOUSE_X1", "MOUSE_X2", "WHEEL_UP", "WHEEL_DOWN" };
     Keys swallow = Keys.None; // Windows auto-repeats keyboard messages; only the first is ours
     bool eatClick = false, wheelUsed = false;
     int wheelLast = 0;
     int capture = -1; // map action being waited for
     string dupName = null; int dupAction = -1;
     int xinput = -1, padPrev = 0;
-    static readonly int[] PadSdl = { 0, 1, 2, 3, 5, 4, 6, 7, 8, 9, 10, 11, 13, 12 };
+    static readonly int[] PadSdl = { 0, 1, 2, 3, 9, 10, -1, -1, 4, 6, 7, 8, 11, 12, 13, 14 };
     int sdl = 0; // 0 untried, 1 live, 2 not available
     readonly Dictionary<uint, IntPtr> sdlPads = new Dictionary<uint, IntPtr>();
     string padName = null;
@@ -199,6 +258,7 @@ internal partial class Launcher : Form
 
     [DllImport("winmm.dll")]
     static extern bool PlaySound(IntPtr data, IntPtr mod, uint flags);
+    const uint SND_ASYNC = 0x0001, SND_NODEFAULT = 0x0002, SND_MEMORY = 0x0004;
     [DllImport("winmm.dll")]
     static extern int waveOutOpen(out IntPtr h, int dev, ref WaveFormat f, IntPtr cb, IntPtr inst, int flags);
     [DllImport("winmm.dll")]

@@ -41,7 +41,7 @@ internal partial class Launcher : Form
 
     static readonly string[] TItems = { "VU1 ENGINE", "TIMINGS", "UPSCALE FIX", "APPLY", "BACK" };
     static readonly string[] TLatin = { "MACHINA", "TEMPORA", "CORRECTIO", "CONFIRMA", "REDI" };
-    static readonly string[] CItems = { "KEYBOARD", "CONTROLLER", "BUTTONS", "VERTICAL", "HORIZONTAL", "MOUSE LOOK", "MOUSE SPEED", "INVERT MOUSE Y", "TOGGLE", "APPLY", "BACK" };
+    static readonly string[] CItems = { "KEYBOARD", "CONTROLLER", "BUTTONS", "VERTICAL", "HORIZONTAL", "MOUSE LOOK", "MOUSE SPEED", "MOUSE Y", "TOGGLE", "APPLY", "BACK" };
     static readonly string[] CLatin = { "CLAVES", "MANVS", "BOTULUS", "VERTICALIS", "INVERTE_VERTENDO", "OCULUS_VERTENDI", "VELOCITAS", "INVERTE_Y", "VICES", "CONFIRMA", "REDI" };
     static readonly string[] DItems = { "MODDING", "BLACK BOX", "HOTSPOT MAP", "WIDE VIEW", "REGIONS + GRID", "TIME IN FRAMES", "FREE CAMERA", "WIREFRAME VIEW", "ENGINE PANEL", "ACTOR LIST", "APPLY", "BACK" };
     static readonly string[] DLatin = { "MODA", "TABULA", "POSITA", "LATITUDO", "PORTA", "TEMPORA", "CAMERA", "FIL", "PANELLUM", "AGENTES", "CONFIRMA", "REDI" };

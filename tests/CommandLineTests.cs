@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 partial class Launcher
@@ -55,13 +56,8 @@ partial class Launcher
                 var args = new System.Collections.Generic.List<string> { "--picture", png };
                 args.AddRange(a);
                 Main(args.ToArray());
-                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, new FileStream(png, FileMode.Open).Read4());
+                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(png).Take(4).ToArray());
             }
         }
     }
-}
-
-static class StreamRead
-{
-    public static byte[] Read4(this FileStream s) { using (s) { var b = new byte[4]; s.Read(b, 0, 4); return b; } }
 }

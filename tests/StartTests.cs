@@ -44,7 +44,7 @@ partial class Launcher
                 Assert.Contains("background=0", Ini);
                 f.ClickUp(f, Click(f.SwitchRect(0).Location));
                 Assert.Contains("menu_sounds=1", Ini);
-                Assert.True(new Launcher().SavedMenuSnd);
+                Assert.True(f.SavedMenuSnd);
             }
         }
 

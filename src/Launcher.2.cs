@@ -498,14 +498,16 @@ partial class Launcher : Form {
 
             // the last `blend` samples, already faded into the start, are left out
             int Bytes = (pcm.Length - blend) * 2;
-            IntPtr data = Marshal.AllocHGlobal(Bytes);
-            Marshal.Copy(pcm, 0, data, pcm.Length - blend);
 
             WaveFormat wf = new WaveFormat { tag = 1, ch = 1, rate = sampleRate,
                                              bytes = sampleRate * 2, align = 2, bits = 16 };
             if (waveOutOpen(out fireOut, -1, ref wf, IntPtr.Zero, IntPtr.Zero, 0) != 0) {
                 fireOut = IntPtr.Zero; return;
             }
+            // The samples are copied out only once the device is open, so a failed open, retried
+            // on every tick, leaves nothing behind.
+            IntPtr data = Marshal.AllocHGlobal(Bytes);
+            Marshal.Copy(pcm, 0, data, pcm.Length - blend);
             WaveHdr h = new WaveHdr { data = data, len = Bytes, flags = 0x0c, loops = int.MaxValue };
             // The header is copied to unmanaged memory because waveOut keeps its address while it
             // loops, and neither block is freed here.

@@ -23,11 +23,12 @@ partial class Launcher : Form {
           if (on) { g.DrawArc(p, x + 12, y + 8, 6, 10, -50, 100); g.DrawArc(p, x + 12, y + 4, 11, 18, -50, 100); }
         } else {
           // an ash flake
-          GraphicsPath f = new GraphicsPath();
-          f.AddBezier(x + 13, y + 2, x + 22, y + 10, x + 21, y + 19, x + 13, y + 24);
-          f.AddBezier(x + 13, y + 24, x + 5, y + 19, x + 5, y + 12, x + 10, y + 7);
-          f.AddBezier(x + 10, y + 7, x + 10, y + 12, x + 13, y + 13, x + 13, y + 2);
-          if (on) g.FillPath(b, f); else g.DrawPath(p, f);
+          using (GraphicsPath f = new GraphicsPath()) {
+            f.AddBezier(x + 13, y + 2, x + 22, y + 10, x + 21, y + 19, x + 13, y + 24);
+            f.AddBezier(x + 13, y + 24, x + 5, y + 19, x + 5, y + 12, x + 10, y + 7);
+            f.AddBezier(x + 10, y + 7, x + 10, y + 12, x + 13, y + 13, x + 13, y + 2);
+            if (on) g.FillPath(b, f); else g.DrawPath(p, f);
+          }
         }
         // An off switch gets a red diagonal strike across its box.
         if (!on) using (Pen x2 = new Pen(Color.FromArgb(170, 70, 50), 2f)) g.DrawLine(x2, r.X + 3, r.Bottom - 3, r.Right - 3, r.Y + 3);

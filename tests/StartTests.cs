@@ -49,6 +49,22 @@ partial class Launcher
         }
 
         [Fact]
+        public void TheFireSoundRetriedWithoutADeviceLeavesNoMemoryBehind()
+        {
+            using (var f = Fresh())
+            using (var me = System.Diagnostics.Process.GetCurrentProcess())
+            {
+                f.Show(); f.AshTick(f, System.EventArgs.Empty);
+                System.GC.Collect(); me.Refresh();
+                long before = me.WorkingSet64;
+                for (int i = 0; i < 30; i++) f.AshTick(f, System.EventArgs.Empty);
+                System.GC.Collect(); me.Refresh();
+                Assert.Equal(System.IntPtr.Zero, f.fireOut);
+                Assert.InRange(me.WorkingSet64 - before, long.MinValue, 4 << 20);
+            }
+        }
+
+        [Fact]
         public void TheTitleBarDragsMinimisesAndCloses()
         {
             var f = new Launcher();

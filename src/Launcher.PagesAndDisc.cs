@@ -212,7 +212,7 @@ internal partial class Launcher : Form {
   // the short note beside each Graphics row's value
   private string Describe(int i) {
     if(i==0) return !GpuInstalled?"VIDEO CARD FILE MISSING":useGpu?"PCSX2'S GS  ·  SHARP, UPSCALED":"THE PORT'S OWN  ·  PS2 SIZE";
-    else if(i==1) return !useGpu?"ONLY WITH THE VIDEO CARD":(680*scale)+"×"+(510*scale)+(scale==1?"  ·  AS ON THE PS2":scale==6?"  ·  HEAVY":scale==8?"  ·  VERY HEAVY":"");
+    else if(i==1) return !useGpu?"ONLY WITH THE VIDEO CARD":(680*scale)+"×"+(510*scale)+(scale==1?"  ·  AS ON THE PS2":scale==6?"  ·  HEAVY":scale==MaxScale?"  ·  VERY HEAVY":"");
     else if(i==2) return !useGpu?"ONLY WITH THE VIDEO CARD":sharp==0?"AS ON THE PS2":sharp==1?"CRISPER TEXTURES AND EDGES":"CRISPEST, A MODERN LOOK";
     else if(i==3) return !useGpu?"ONLY WITH THE VIDEO CARD":fxaa?"SOFTER EDGES AND TEXT":"SHARP, EDGES MAY BE JAGGED";
     else if(i==4) return wide>=2?"NOT MADE FOR IT, MAY SHOW FLAWS":wide==1?"WIDER VIEW, FOR WIDE MONITORS":"AS ON THE PS2";

@@ -113,8 +113,8 @@ partial class Launcher : Form {
         if (SavedTimings) info.EnvironmentVariables["SOR_TEMPI"] = "1";
         info.EnvironmentVariables["SOR_DEBUG_PANEL"] = SavedDbgPanel ? "1" : "0";
         info.EnvironmentVariables["SOR_FREECAM"] = SavedDbgFreecam ? "1" : "0";
-        info.EnvironmentVariables["SOR_ACTORS"] = SavedDbg(9) ? "1" : "0";
-        info.EnvironmentVariables["SORGS_WIREFRAME"] = SavedDbg(7) ? "1" : "0";
+        info.EnvironmentVariables["SOR_ACTORS"] = SavedDbg(DActors) ? "1" : "0";
+        info.EnvironmentVariables["SORGS_WIREFRAME"] = SavedDbg(DWire) ? "1" : "0";
 
         string log = NextLog();
         info.EnvironmentVariables["SOR_LOG"] = log;

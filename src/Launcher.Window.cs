@@ -13,7 +13,7 @@ partial class Launcher : Form {
       Rectangle r = SwitchRect(i);
       bool on = i == 0 ? liveSnd : liveAsh;
       // Off is dim brown, hovered is pale, and on is gold.
-      Color c = !on ? Color.FromArgb(110, 96, 80) : switchHover == i ? Color.FromArgb(240, 217, 168) : Color.FromArgb(201, 162, 92);
+      Color c = !on ? Ash : switchHover == i ? Bone : Gold;
       // Save the caller's smoothing mode, because it is restored after each switch.
       SmoothingMode sm = g.SmoothingMode; g.SmoothingMode = SmoothingMode.AntiAlias;
       using (Pen p = new Pen(c, 1.6f)) using (SolidBrush b = new SolidBrush(c)) {
@@ -39,14 +39,14 @@ partial class Launcher : Form {
   void PaintTitle(Graphics g) { // title strip: name and window buttons
     Rectangle strip = new Rectangle(0, 0, ClientSize.Width, TitleH);
     using (LinearGradientBrush b = new LinearGradientBrush(strip, Color.FromArgb(30, 16, 11), Color.FromArgb(14, 9, 7), 0f)) g.FillRectangle(b, strip);
-    using (Pen edge = new Pen(Color.FromArgb(110, 90, 50))) g.DrawLine(edge, 0, TitleH - 1, ClientSize.Width, TitleH - 1);
+    using (Pen edge = new Pen(AshText)) g.DrawLine(edge, 0, TitleH - 1, ClientSize.Width, TitleH - 1);
     if (Icon != null) using (Icon small = new Icon(Icon, 20, 20)) g.DrawIcon(small, new Rectangle(10, 7, 20, 20));
-    using (SolidBrush name = new SolidBrush(Color.FromArgb(201, 162, 92))) Spaced(g, "SHADOW OF ROME RECOMPILED", latinFont, name, 40, 11, 3f);
+    using (SolidBrush name = new SolidBrush(Gold)) Spaced(g, "SHADOW OF ROME RECOMPILED", latinFont, name, 40, 11, 3f);
     for (int i = 0; i < 2; i++) {
       Rectangle r = TitleButtonRect(i);
       // Only the close button (index 1) turns red on hover.
       if (titleHover == i) using (SolidBrush hot = new SolidBrush(i == 1 ? Color.FromArgb(140, 40, 25) : Color.FromArgb(60, 42, 26))) g.FillRectangle(hot, r);
-      using (Pen line = new Pen(titleHover == i ? Color.FromArgb(240, 217, 168) : Color.FromArgb(201, 162, 92), 1.4f)) {
+      using (Pen line = new Pen(titleHover == i ? Bone : Gold, 1.4f)) {
         int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
         if (i == 0) g.DrawLine(line, cx - 6, cy + 1, cx + 6, cy + 1);
         else { g.DrawLine(line, cx - 5, cy - 5, cx + 5, cy + 5); g.DrawLine(line, cx - 5, cy + 5, cx + 5, cy - 5); }
@@ -58,7 +58,7 @@ partial class Launcher : Form {
     Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
     CheckTick();
     PaintTitle(g);
-    using (Pen edge = new Pen(Color.FromArgb(110, 90, 50))) g.DrawRectangle(edge, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
+    using (Pen edge = new Pen(AshText)) g.DrawRectangle(edge, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     // Clip to the area below the title strip and inside the 1 px border, so page drawing cannot
     // paint over either.
     g.SetClip(new Rectangle(1, TitleH, ClientSize.Width - 2, ClientSize.Height - TitleH - 1));
@@ -103,7 +103,7 @@ partial class Launcher : Form {
       using (SolidBrush credit = new SolidBrush(Color.FromArgb(70, 66, 62))) g.DrawString("by Belmerel", smallFont, credit, 92, 510);
       using (SolidBrush version = new SolidBrush(Gold)) using (Font bold = new Font("Segoe UI", 10, FontStyle.Bold)) using (StringFormat right = new StringFormat()) {
         right.Alignment = StringAlignment.Far;
-        g.DrawString("VERSION 2.9.5", bold, version, new RectangleF(600, 510, 320, 24), right);
+        g.DrawString("VERSION " + Version, bold, version, new RectangleF(600, 510, 320, 24), right);
       }
     }
   }

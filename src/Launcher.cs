@@ -142,7 +142,7 @@ internal partial class Launcher : Form
         {
             // Rows 0 to 6 show actions and 7 to 9 are RESET, APPLY and BACK. Down at row 6 scrolls
             // while actions remain below, and BACK wraps to the top with the scroll reset.
-            if (sel == 6 && mapScroll + 7 < n) mapScroll++;
+            if (sel == 6 && mapScroll + MapVisible < n) mapScroll++;
             else if (sel == 9) { sel = 0; mapScroll = 0; }
             else sel++;
         }
@@ -160,9 +160,9 @@ internal partial class Launcher : Form
     // The input mapping: lists more actions than its seven rows can show.
     private void MapScroll(int d)
     {
-        // With fewer than seven actions, MapCount - 7 is negative and the Max keeps the scroll at
+        // With fewer than seven actions, MapCount - MapVisible is negative and the Max keeps the scroll at
         // 0. Example: 24 actions, scroll 15, +7 gives 17.
-        mapScroll = Math.Max(0, Math.Min(MapCount - 7, mapScroll + d));
+        mapScroll = Math.Max(0, Math.Min(MapCount - MapVisible, mapScroll + d));
         Invalidate();
     }
 
@@ -178,8 +178,8 @@ internal partial class Launcher : Form
         int a = MapAction(sel);
         if (e.KeyCode == Keys.Down) MapMove(1);
         else if (e.KeyCode == Keys.Up) MapMove(-1);
-        else if (e.KeyCode == Keys.PageDown) MapScroll(7);
-        else if (e.KeyCode == Keys.PageUp) MapScroll(-7);
+        else if (e.KeyCode == Keys.PageDown) MapScroll(MapVisible);
+        else if (e.KeyCode == Keys.PageUp) MapScroll(-MapVisible);
         // on a controller, left and right cycle the button of the selected row
         else if ((e.KeyCode == Keys.Left || e.KeyCode == Keys.Right) && mapPad && a >= 0)
             CyclePad(a, e.KeyCode == Keys.Left ? -1 : 1);
@@ -216,7 +216,7 @@ internal partial class Launcher : Form
             bool wasStd = MapStandard;
             // Only the set being edited is reset. The pad set has 16 entries.
             for (int i = 0; i < MapNames.Length; i++) if (!mapPad) mapKeys[i] = KeyStart[i];
-            for (int i = 0; i < 16; i++) if (mapPad) mapPads[i] = PadNames[i];
+            for (int i = 0; i < PadActions; i++) if (mapPad) mapPads[i] = PadNames[i];
             dupAction = -1; dupName = null;
             message = wasStd ? "THESE ARE ALREADY THE STANDARD " + (mapPad ? "BUTTONS" : "KEYS")
                              : "STANDARD " + (mapPad ? "BUTTONS" : "KEYS") + " BACK  ·  APPLY TO SAVE THEM";
@@ -227,7 +227,7 @@ internal partial class Launcher : Form
             try
             {
                 if (mapPad)
-                    for (int i = 0; i < 16; i++) WriteIni("pad_" + MapNames[i], mapPads[i] == PadNames[i] ? null : mapPads[i]);
+                    for (int i = 0; i < PadActions; i++) WriteIni("pad_" + MapNames[i], mapPads[i] == PadNames[i] ? null : mapPads[i]);
                 else
                     for (int i = 0; i < MapNames.Length; i++) WriteIni("key_" + MapNames[i], mapKeys[i] == KeyDefaults[i] ? null : mapKeys[i]);
             }
@@ -293,15 +293,15 @@ internal partial class Launcher : Form
         // The 7-row list has arrows when the wheel can still move.
         Rectangle t0 = debugBoxes[0], last = debugBoxes[6];
         if (mapScroll > 0) g.FillPolygon(dimGold, new PointF[] { new PointF(426, t0.Y + 13), new PointF(432, t0.Y + 5), new PointF(438, t0.Y + 13) });
-        if (mapScroll + 7 < MapCount) g.FillPolygon(dimGold, new PointF[] { new PointF(426, last.Y + 21), new PointF(432, last.Y + 29), new PointF(438, last.Y + 21) });
+        if (mapScroll + MapVisible < MapCount) g.FillPolygon(dimGold, new PointF[] { new PointF(426, last.Y + 21), new PointF(432, last.Y + 29), new PointF(438, last.Y + 21) });
     }
 
     // Each Debug flag is saved as 1 under its own key.
     private bool SavedDbg(int i) { return ReadIni(DKeys[i]) == "1"; }
     // The saved diagnostics panel flag.
-    private bool SavedDbgPanel { get { return SavedDbg(8); } }
+    private bool SavedDbgPanel { get { return SavedDbg(DPanel); } }
     // The saved free camera flag.
-    private bool SavedDbgFreecam { get { return SavedDbg(6); } }
+    private bool SavedDbgFreecam { get { return SavedDbg(DFreecam); } }
     // Whether any Debug flag is saved on.
     private bool DebugOn { get { for (int i = 0; i < DKeys.Length; i++) if (SavedDbg(i)) return true; return false; } }
 
@@ -416,7 +416,7 @@ internal partial class Launcher : Form
     {
         sel = 0; hover = -1; message = ""; page = 0; mouseLook = true; mouseSpeed = 5; capture = -1; dupAction = -1;
         mapKeys = new string[MapNames.Length]; savedKeys = new string[MapNames.Length];
-        mapPads = new string[16]; savedPads = new string[16]; swallow = Keys.None;
+        mapPads = new string[PadActions]; savedPads = new string[PadActions]; swallow = Keys.None;
         sdlPads = new System.Collections.Generic.Dictionary<uint, IntPtr>();
         dbg = new bool[10]; armed = -1;
         bgmVol = 5; seVol = 5; menuSnd = true; ashOn = true; smooth = true;
@@ -428,7 +428,7 @@ internal partial class Launcher : Form
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         FormBorderStyle = FormBorderStyle.None;
         // A 34 px band for the drawn title bar sits above the 540 px content; Hit subtracts it.
-        ClientSize = new Size(960, 34 + 540);   // content stays in the same place without a title bar
+        ClientSize = new Size(960, TitleH + 540);   // content stays in the same place without a title bar
 
         // Ash falls on a 40 ms timer, which also keeps the fire up to date.
         for (int ak = 0; ak < Cinders.Length; ak++) { Cinders[ak] = NewAsh(); Cinders[ak].Y = (float)(rnd.NextDouble() * 540); }
@@ -513,7 +513,7 @@ internal partial class Launcher : Form
     private int Hit(Point p)
     {
         // Point is a struct, so only this copy moves.
-        p.Offset(0, -34);   // the boxes start below the title bar
+        p.Offset(0, -TitleH);   // the boxes start below the title bar
         int n = PageItems.Length;
         for (int i = 0; i < n; i++)
             if (boxes[i].Contains(p)) return i;

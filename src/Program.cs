@@ -215,37 +215,37 @@ internal partial class Launcher : Form
     string padName = null;
     int padIdle = 0;
 
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     static extern bool SDL_SetHint(string name, string value);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     static extern bool SDL_Init(uint flags);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_Quit();
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_SetJoystickEventsEnabled([MarshalAs(UnmanagedType.I1)] bool on);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_SetGamepadEventsEnabled([MarshalAs(UnmanagedType.I1)] bool on);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_UpdateGamepads();
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern IntPtr SDL_GetGamepads(out int count);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_free(IntPtr mem);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern IntPtr SDL_OpenGamepad(uint id);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern void SDL_CloseGamepad(IntPtr pad);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     static extern bool SDL_GamepadConnected(IntPtr pad);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
     static extern bool SDL_GetGamepadButton(IntPtr pad, int button);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern short SDL_GetGamepadAxis(IntPtr pad, int axis);
-    [DllImport("SDL3.dll", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(SdlDll, CallingConvention = CallingConvention.Cdecl)]
     static extern IntPtr SDL_GetGamepadName(IntPtr pad);
 
     [DllImport("xinput1_4.dll", EntryPoint = "XInputGetState")]

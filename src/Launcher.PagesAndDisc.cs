@@ -272,8 +272,8 @@ internal partial class Launcher : Form {
   }
   private string Exe { get { return Path.Combine(dir,CurrentDisc.ExeName); } }
   // the disc's folder beside the game's folder when it holds the program, otherwise inside it
-  private string Disco { get { string p=System.IO.Path.GetFullPath(System.IO.Path.Combine(dir,"..\\"+CurrentDisc.DiscoName)); return System.IO.File.Exists(System.IO.Path.Combine(p,CurrentDisc.ElfName))?p:System.IO.Path.Combine(dir,CurrentDisc.DiscoName); } }
-  private string Elf { get { return Path.Combine(Disco,CurrentDisc.ElfName); } }
+  private string DiscFolder { get { string p=Path.GetFullPath(Path.Combine(dir,"..\\"+CurrentDisc.FolderName)); return File.Exists(Path.Combine(p,CurrentDisc.ElfName))?p:Path.Combine(dir,CurrentDisc.FolderName); } }
+  private string Elf { get { return Path.Combine(DiscFolder,CurrentDisc.ElfName); } }
   private string Missing() {
     string exe=CurrentDisc.ExeName.ToUpperInvariant();
     if(!File.Exists(Exe)) return "THE GAME FILE ("+exe+") IS MISSING  ·  DOWNLOAD AND UNZIP THE PACKAGE AGAIN";
@@ -375,35 +375,35 @@ internal partial class Launcher : Form {
     for(int k=0;k<n;) { int got=f.Read(r,k,n-k); if(got<=0) break; k+=got; }
     return r;
   }
-  // checks the image's boot program against the disc's hash and copies SYSTEM.CNF, MODULES and the program into disco;
+  // checks the image's boot program against the disc's hash and copies SYSTEM.CNF, MODULES and the program into folder;
   // "" when done, else the reason
-  private static string ReadDisc(string iso,string disco,GameDisc r) { try {
+  private static string ReadDisc(string iso,string folder,GameDisc disc) { try {
     using(FileStream f=new FileStream(iso,FileMode.Open,FileAccess.Read)) {
       Dictionary<string,long[]> all=IsoFiles(f);
       // the disc's own game: the program it boots
-      string boot="/"+r.Boot;
-      if(!all.ContainsKey(boot)) return "THIS IS NOT THE "+r.Name+" DISC ("+r.Serial+")  ·  CHOOSE YOUR SHADOW OF ROME .ISO AGAIN";
+      string boot="/"+disc.Boot;
+      if(!all.ContainsKey(boot)) return "THIS IS NOT THE "+disc.Name+" DISC ("+disc.Serial+")  ·  CHOOSE YOUR SHADOW OF ROME .ISO AGAIN";
       long[] bl=all[boot]; byte[] elf=ReadAt(f,bl[0]*2048,(int)bl[1]);
       string got; using(SHA1 h=SHA1.Create()) got=BitConverter.ToString(h.ComputeHash(elf)).Replace("-","").ToLowerInvariant();
-      // The build-independent match is tried only for the disc whose hash is ElfSha1.
-      bool known=got==r.Sha1 || (r.Sha1==ElfSha1 && SameCode(elf));
-      if(!known) return "THIS DISC'S GAME IS A DIFFERENT VERSION OF "+r.Serial+"  ·  ONLY THE DISCS THE PORT WAS MADE ON WORK";
+      // The build-independent match is tried only for the disc whose hash is EuropeanElfSha1.
+      bool known=got==disc.Sha1 || (disc.Sha1==EuropeanElfSha1 && SameCode(elf));
+      if(!known) return "THIS DISC'S GAME IS A DIFFERENT VERSION OF "+disc.Serial+"  ·  ONLY THE DISCS THE PORT WAS MADE ON WORK";
       // loadable segments with no file data that reach past 32 MB are switched off
       uint ph=BitConverter.ToUInt32(elf,28); int ps=BitConverter.ToUInt16(elf,42),pn=BitConverter.ToUInt16(elf,44);
-      for(int i=0;i<pn;i++) { int ep=(int)ph+i*ps; uint t=BitConverter.ToUInt32(elf,ep),fi=BitConverter.ToUInt32(elf,ep+8),ff=BitConverter.ToUInt32(elf,ep+16),fz=BitConverter.ToUInt32(elf,ep+20);
+      for(int i=0;i<pn;i++) { int ep=(int)ph+i*ps; uint t=BitConverter.ToUInt32(elf,ep),vaddr=BitConverter.ToUInt32(elf,ep+8),fileSize=BitConverter.ToUInt32(elf,ep+16),memSize=BitConverter.ToUInt32(elf,ep+20);
         // A loadable segment (type 1) with no file bytes whose address plus memory size passes 32
         // MB gets type 0, so it is no longer loaded. For example, 0x01F00000 + 0x200000 =
         // 0x02100000 is past 0x02000000. The hash was taken before this change.
-        if(t==1 && ff==0 && fi+(long)fz>(32L<<20)) elf[ep]=elf[ep+1]=elf[ep+2]=elf[ep+3]=0; }
-      Directory.CreateDirectory(Path.Combine(disco,"MODULES"));
-      string mods=Path.GetFullPath(Path.Combine(disco,"MODULES")).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
+        if(t==1 && fileSize==0 && vaddr+(long)memSize>(32L<<20)) elf[ep]=elf[ep+1]=elf[ep+2]=elf[ep+3]=0; }
+      Directory.CreateDirectory(Path.Combine(folder,"MODULES"));
+      string modules=Path.GetFullPath(Path.Combine(folder,"MODULES")).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
       foreach(KeyValuePair<string,long[]> e in all) { string dest=null;
-        if(e.Key=="/SYSTEM.CNF") dest=Path.Combine(disco,"SYSTEM.CNF");
-        else if(e.Key.StartsWith("/MODULES/")) { string p=Path.GetFullPath(Path.Combine(disco,"MODULES",e.Key.Substring(9))); if(p.StartsWith(mods,StringComparison.OrdinalIgnoreCase)) dest=p; }
+        if(e.Key=="/SYSTEM.CNF") dest=Path.Combine(folder,"SYSTEM.CNF");
+        else if(e.Key.StartsWith("/MODULES/")) { string p=Path.GetFullPath(Path.Combine(folder,"MODULES",e.Key.Substring(9))); if(p.StartsWith(modules,StringComparison.OrdinalIgnoreCase)) dest=p; }
         if(dest!=null) File.WriteAllBytes(dest,ReadAt(f,e.Value[0]*2048,(int)e.Value[1])); }
       // The program is written under a .part name first, so only a complete write takes the real
       // name.
-      string tmp=Path.Combine(disco,r.ElfName+".part"); File.WriteAllBytes(tmp,elf); string main=Path.Combine(disco,r.ElfName); if(File.Exists(main)) File.Delete(main); File.Move(tmp,main);
+      string tmp=Path.Combine(folder,disc.ElfName+".part"); File.WriteAllBytes(tmp,elf); string main=Path.Combine(folder,disc.ElfName); if(File.Exists(main)) File.Delete(main); File.Move(tmp,main);
     }
     return "";
   } catch(InvalidDataException) { return "THIS FILE IS NOT A DISC IMAGE OR IS DAMAGED  ·  CHOOSE YOUR SHADOW OF ROME .ISO"; }

@@ -51,7 +51,7 @@ partial class Launcher : Form {
             // The message is painted now because ReadDisc blocks the UI thread until it returns.
             Invalidate(); Update();
             Cursor = Cursors.WaitCursor;
-            message = ReadDisc(iso, Disco, chosen);
+            message = ReadDisc(iso, DiscFolder, chosen);
             Cursor = Cursors.Default;
         }
         if (message != "") { Invalidate(); return; }

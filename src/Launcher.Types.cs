@@ -7,16 +7,16 @@ partial class Launcher : Form
         public readonly string Serial;
         public readonly string Boot;
         public readonly string ExeName;
-        public readonly string DiscoName;
+        public readonly string FolderName;
         public readonly string Sha1;
         public readonly string Name;
 
-        public GameDisc(string serial, string boot, string exeName, string discoName, string sha1, string name)
+        public GameDisc(string serial, string boot, string exeName, string folderName, string sha1, string name)
         {
             Serial = serial;
             Boot = boot;
             ExeName = exeName;
-            DiscoName = discoName;
+            FolderName = folderName;
             Sha1 = sha1;
             Name = name;
         }

@@ -19,8 +19,8 @@ internal partial class Launcher : Form
     const int MaxScale = 8;
     const string ReleasesApi = "https://api.github.com/repos/exampledev/shadow-of-rome-recompiled/releases/latest";
     const string PostHint = "CLEAN: THE WATER AND THE FADES STAY  ·  IDEA BY RIVERSTONE, USED WITH PERMISSION";
-    const string ElfSha1 = "e56561c4b73fd6e01f63c1157bb7ce457fdb65d0";
-    const string UsaElfSha1 = "81f3edb4fa877ce9dedc8d23b20f6a8265c2e055";
+    const string EuropeanElfSha1 = "e56561c4b73fd6e01f63c1157bb7ce457fdb65d0";
+    const string AmericanElfSha1 = "81f3edb4fa877ce9dedc8d23b20f6a8265c2e055";
     const string CodeSha1 = "2f4875d1b072d591578a7b04c980e9aaab8e66e8";
     const int SectorListsFrom = 3519136, SectorListsTo = 3524784;
     static readonly string[] Items = { "NEW GAME", "OPTIONS", "GRAPHICS", "CONTROLS", "MODS", "QUIT" };
@@ -136,8 +136,8 @@ internal partial class Launcher : Form
         UpMs = new[] { "", "", "", "", "", "", "1" };
         UpBl = new[] { "", "", "", "", "", "", "1" };
         GameDiscs = new[] {
-            new GameDisc("SLES-52950", "SLES_529.50", "game-eu.exe", "disc-eu", ElfSha1, "EUROPEAN"),
-            new GameDisc("SLUS-20902", "SLUS_209.02", "game-us.exe", "disc-us", UsaElfSha1, "AMERICAN") };
+            new GameDisc("SLES-52950", "SLES_529.50", "game-eu.exe", "disc-eu", EuropeanElfSha1, "EUROPEAN"),
+            new GameDisc("SLUS-20902", "SLUS_209.02", "game-us.exe", "disc-us", AmericanElfSha1, "AMERICAN") };
         // The texture packs under TexDir: { folder, file-name pattern of the dumps it takes }.
         Packs = new string[,] { { "replacements", "*.png" }, { "replacements", "*.dds" } };
         DCheats = new[] { "modding", "blackbox", "hotspots", "wideview", "regions", "frames", "", "", "", "" };

@@ -13,12 +13,12 @@ internal partial class Launcher : Form {
     string[] latin=page==2?OLatin:page==4?CLatin:page==5?DLatin:page==7?TLatin:MLatin;
     int apply=ApplyRow;
     for(int e=0;e<items.Length;e++) {
-      Rectangle box=boxes[e];
+      Rectangle box=PageBoxes[e];
       bool selected=e==sel;
       // Only the apply row is dimmed, and only while nothing has changed.
       bool active=e==apply?SmallChanged:true;
       if(selected) Highlight(g,box,active,gold);
-      Spaced(g,items[e],subFont2,!active?ash:selected?gold:bone,box.X+6,box.Y+6,2);
+      Spaced(g,items[e],rowFont,!active?ash:selected?gold:bone,box.X+6,box.Y+6,2);
       string value=null;
       if(IsToggle(e)) {
         string v;

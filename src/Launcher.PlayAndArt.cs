@@ -226,14 +226,14 @@ partial class Launcher : Form {
 
     void PaintGraphics(Graphics g, Brush gold, Brush bone, Brush ash, Brush ashText, Brush dimGold) {
         for (int i = 0; i < GItems.Length; i++) {
-            Rectangle b = boxes[i];
+            Rectangle b = PageBoxes[i];
             bool selected = i == sel;
             // Row 0 is bright only with the GPU build installed, row 10 only with unsaved changes,
             // and rows 1, 2, 3, 6 and 7 only under GPU rendering. Dim rows lose the arrows and
             // draw in ash.
             bool strong = i == 0 ? GpuInstalled : i == 10 ? Changed : (i == 1 || i == 2 || i == 3 || i == 6 || i == 7) ? useGpu : true;
             if (selected) Highlight(g, b, strong, gold);
-            Spaced(g, GItems[i], subFont2, strong ? selected ? gold : bone : ash,
+            Spaced(g, GItems[i], rowFont, strong ? selected ? gold : bone : ash,
                    b.X + 6, b.Y + 5, 2f);
 
             string value;

@@ -91,7 +91,7 @@ partial class Launcher : Form {
       // Page 7 falls into PaintSmall through the page >= 2 branch. Page 0 is the main menu list.
       if (page == 1) PaintGraphics(g, gold, bone, ash, dim, faint); else if (page == 6) PaintMap(g, gold, bone, ash, dim, faint); else if (page >= 2) PaintSmall(g, gold, bone, ash, dim, faint); else {
         for (int i = 0; i < Items.Length; i++) {
-          Rectangle r = boxes[i];
+          Rectangle r = PageBoxes[i];
           bool s = i == sel;
           if (s) Highlight(g, r, Ready[i], gold);
           Spaced(g, Items[i], itemFont, Ready[i] ? (s ? gold : bone) : ash, r.X + 6, r.Y + 4, 3f);

@@ -265,7 +265,7 @@ internal partial class Launcher : Form
         bool keep = MapChanged;
         for (int i = 0; i < MapRowSlots.Length; i++)
         {
-            Rectangle b = debugBoxes[i];
+            Rectangle b = mapBoxes[i];
             int a = MapAction(i);
             // APPLY is drawn dim when nothing changed.
             bool here = i == sel, live = i != 8 || keep;
@@ -275,7 +275,7 @@ internal partial class Launcher : Form
             string what = a >= 0 ? MapDescribe(a) : (i == 7 ? (mapPad ? "THE STANDARD BUTTONS" : "THE STANDARD KEYS")
                                          : (i == 8 ? (keep ? "SAVE FOR THE NEXT PLAY" : "NOTHING CHANGED")
                                          : (keep ? "WITHOUT SAVING" : "")));
-            Spaced(g, name, subFont2, live ? (here ? gold : bone) : ash, b.X + 6, b.Y + 6, 2);
+            Spaced(g, name, rowFont, live ? (here ? gold : bone) : ash, b.X + 6, b.Y + 6, 2);
             // Cleared on every paint, so RESET, APPLY and BACK keep a zero width. ClickMap and the
             // page click test that width.
             valueRects[i] = Rectangle.Empty;
@@ -284,14 +284,14 @@ internal partial class Launcher : Form
                 string vtxt = capture == a ? "· · ·" : (mapPad ? "‹ " + MapValueLabel(a) + " ›" : MapValueLabel(a));
                 int vw = (int)SpacedWidth(g, vtxt, valueFont, 2);
                 // stay clear of the name
-                int vx = Math.Max(b.Right - 6 - vw, b.X + 6 + (int)SpacedWidth(g, name, subFont2, 3) + 14);
+                int vx = Math.Max(b.Right - 6 - vw, b.X + 6 + (int)SpacedWidth(g, name, rowFont, 3) + 14);
                 valueRects[i] = new Rectangle(vx, b.Y, vw, b.Height);
                 Spaced(g, vtxt, valueFont, here || capture == a ? gold : bone, vx, b.Y + 9, 2);
             }
             Spaced(g, key + (what != "" ? "  ·  " + what : ""), latinFont, live ? dimGold : ashText, b.X + 8, b.Y + 29, 2);
         }
         // The 7-row list has arrows when the wheel can still move.
-        Rectangle t0 = debugBoxes[0], last = debugBoxes[6];
+        Rectangle t0 = mapBoxes[0], last = mapBoxes[6];
         if (mapScroll > 0) g.FillPolygon(dimGold, new PointF[] { new PointF(426, t0.Y + 13), new PointF(432, t0.Y + 5), new PointF(438, t0.Y + 13) });
         if (mapScroll + MapVisible < MapCount) g.FillPolygon(dimGold, new PointF[] { new PointF(426, last.Y + 21), new PointF(432, last.Y + 29), new PointF(438, last.Y + 21) });
     }
@@ -404,13 +404,13 @@ internal partial class Launcher : Form
     private string IniPath { get { return Path.Combine(dir, "launcher.ini"); } }
 
     // The row boxes of the current page.
-    private Rectangle[] boxes { get { return page == 1 ? graphicsBoxes : page == 5 ? debugPageBoxes : (page == 4 || page == 2 ? debug11Boxes : (page == 6 ? debugBoxes : menuBoxes)); } }
+    private Rectangle[] PageBoxes { get { return page == 1 ? graphicsBoxes : page == 5 ? debugPageBoxes : (page == 4 || page == 2 ? optionsBoxes : (page == 6 ? mapBoxes : menuBoxes)); } }
     // The row boxes of each layout.
     private Rectangle[] menuBoxes = new Rectangle[Items.Length];
     private Rectangle[] debugPageBoxes = new Rectangle[DItems.Length];
     private Rectangle[] graphicsBoxes = new Rectangle[GItems.Length];
-    private Rectangle[] debugBoxes = new Rectangle[10];
-    private Rectangle[] debug11Boxes = new Rectangle[Math.Max(Math.Max(DItems.Length, GItems.Length), CItems.Length)];
+    private Rectangle[] mapBoxes = new Rectangle[10];
+    private Rectangle[] optionsBoxes = new Rectangle[Math.Max(Math.Max(DItems.Length, GItems.Length), CItems.Length)];
     private DateTime modsCountedAt = DateTime.MinValue;
     private Launcher()
     {
@@ -448,7 +448,7 @@ internal partial class Launcher : Form
         titleFont = new Font(face, 40, FontStyle.Regular);
         subFont = new Font(face, 10, FontStyle.Regular);
         itemFont = new Font(face, 18, FontStyle.Regular);
-        subFont2 = new Font(face, 13, FontStyle.Regular);
+        rowFont = new Font(face, 13, FontStyle.Regular);
         latinFont = new Font(face, 8.5f, FontStyle.Regular);
         valueFont = new Font(face, 11, FontStyle.Regular);
         smallFont = new Font("Segoe UI", 8.5f);
@@ -467,12 +467,12 @@ internal partial class Launcher : Form
         for (int i = 0; i < GItems.Length; i++)
             graphicsBoxes[i] = new Rectangle(90, 124 + i * 29, 330, 29);
 
-        for (int i = 0; i < debugBoxes.Length; i++)
-            debugBoxes[i] = new Rectangle(90, 130 + i * TitleH, 330, TitleH);   // the title-bar height
+        for (int i = 0; i < mapBoxes.Length; i++)
+            mapBoxes[i] = new Rectangle(90, 130 + i * TitleH, 330, TitleH);   // the title-bar height
         for (int i = 0; i < debugPageBoxes.Length; i++)
             debugPageBoxes[i] = new Rectangle(90, 124 + i * 28, 330, 28);   // ten toggles
-        for (int i = 0; i < debug11Boxes.Length; i++)
-            debug11Boxes[i] = new Rectangle(90, 126 + i * 31, 330, 31);   // eleven flags
+        for (int i = 0; i < optionsBoxes.Length; i++)
+            optionsBoxes[i] = new Rectangle(90, 126 + i * 31, 330, 31);   // Options and Controls
 
         // Dragging the title bar outside its buttons moves the window.
         MouseDown += DragDown;
@@ -516,7 +516,7 @@ internal partial class Launcher : Form
         p.Offset(0, -TitleH);   // the boxes start below the title bar
         int n = PageItems.Length;
         for (int i = 0; i < n; i++)
-            if (boxes[i].Contains(p)) return i;
+            if (PageBoxes[i].Contains(p)) return i;
         return -1;
     }
     private void OnKey(object s, KeyEventArgs e)

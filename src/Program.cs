@@ -85,7 +85,7 @@ internal partial class Launcher : Form
     int fov;
 
     readonly string dir;
-    readonly Font titleFont, subFont, subFont2, itemFont, latinFont, smallFont, valueFont;
+    readonly Font titleFont, subFont, rowFont, itemFont, latinFont, smallFont, valueFont;
     readonly Image logo;
     static readonly Color Gold, Bone, Ash, AshText;
 

@@ -335,13 +335,13 @@ partial class Launcher : Form {
         return GCHandle.Alloc(data, GCHandleType.Pinned).AddrOfPinnedObject();  // never freed, on purpose
     }
 
-    static void Play(IntPtr snd) {
+    static void PlayEffect(IntPtr snd) {
         try { PlaySound(snd, IntPtr.Zero, SND_MEMORY | SND_ASYNC | SND_NODEFAULT); } catch { }
     }
 
     void PlayClick() {
         if (!Visible || !UseSnd) return;
-        Play(ClickSound);
+        PlayEffect(ClickSound);
         // Setting the time 120 ms ahead blocks focus ticks for about 215 ms (120 plus the 95 ms
         // gap), on top of the skipped one.
         lastTickMs = Environment.TickCount + 120;   // the change tick next frame is part of this click
@@ -358,7 +358,7 @@ partial class Launcher : Form {
         // The subtraction stays correct when TickCount wraps.
         if (!UseSnd || Environment.TickCount - lastTickMs < 95) return;   // no machine-gun on held keys
         lastTickMs = Environment.TickCount;
-        Play(TickSound);
+        PlayEffect(TickSound);
     }
 
     // The city skyline as one polygon, drawn in a single FillPath instead of a

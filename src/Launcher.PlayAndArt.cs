@@ -497,7 +497,7 @@ partial class Launcher : Form {
                 pcm[i] = (short)(Math.Max(-1, Math.Min(1, raw[i] * 0.03)) * 32767);
 
             // the last `blend` samples, already faded into the start, are left out
-            int Bytes = (pcm.Length - blend) * 2;
+            int byteCount = (pcm.Length - blend) * 2;
 
             WaveFormat wf = new WaveFormat { tag = 1, ch = 1, rate = sampleRate,
                                              bytes = sampleRate * 2, align = 2, bits = 16 };
@@ -506,9 +506,9 @@ partial class Launcher : Form {
             }
             // The samples are copied out only once the device is open, so a failed open, retried
             // on every tick, leaves nothing behind.
-            IntPtr data = Marshal.AllocHGlobal(Bytes);
+            IntPtr data = Marshal.AllocHGlobal(byteCount);
             Marshal.Copy(pcm, 0, data, pcm.Length - blend);
-            WaveHdr h = new WaveHdr { data = data, len = Bytes, flags = 0x0c, loops = int.MaxValue };
+            WaveHdr h = new WaveHdr { data = data, len = byteCount, flags = 0x0c, loops = int.MaxValue };
             // The header is copied to unmanaged memory because waveOut keeps its address while it
             // loops, and neither block is freed here.
             int sz = Marshal.SizeOf(typeof(WaveHdr));

@@ -31,7 +31,7 @@ partial class Launcher : Form {
           }
         }
         // An off switch gets a red diagonal strike across its box.
-        if (!on) using (Pen x2 = new Pen(Color.FromArgb(170, 70, 50), 2f)) g.DrawLine(x2, r.X + 3, r.Bottom - 3, r.Right - 3, r.Y + 3);
+        if (!on) using (Pen strike = new Pen(Color.FromArgb(170, 70, 50), 2f)) g.DrawLine(strike, r.X + 3, r.Bottom - 3, r.Right - 3, r.Y + 3);
       }
       g.SmoothingMode = sm;
     }
@@ -74,13 +74,13 @@ partial class Launcher : Form {
     g.TranslateTransform(0, -TitleH);
     PaintSwitches(g);
     g.TranslateTransform(0, TitleH);
-    Rectangle lo = new Rectangle(470, 100, 450, 339);
+    Rectangle logoRect = new Rectangle(470, 100, 450, 339);
     if (logo != null) using (System.Drawing.Imaging.ImageAttributes ia = new System.Drawing.Imaging.ImageAttributes()) {
       System.Drawing.Imaging.ColorMatrix cm = new System.Drawing.Imaging.ColorMatrix();
       // Matrix33 scales alpha, so the logo is drawn at 92% opacity.
       cm.Matrix33 = 0.92f;
       ia.SetColorMatrix(cm);
-      g.DrawImage(logo, lo, 0, 0, logo.Width, logo.Height, GraphicsUnit.Pixel, ia);
+      g.DrawImage(logo, logoRect, 0, 0, logo.Width, logo.Height, GraphicsUnit.Pixel, ia);
     } else using (SolidBrush t = new SolidBrush(Gold)) Spaced(g, "SHADOW OF ROME", titleFont, t, 500, 190, 4f);
     using (SolidBrush gold = new SolidBrush(Gold)) using (SolidBrush bone = new SolidBrush(Bone)) using (SolidBrush ash = new SolidBrush(Ash)) using (SolidBrush dim = new SolidBrush(AshText)) using (SolidBrush faint = new SolidBrush(Color.FromArgb(150, 196, 158, 92))) using (Pen hr = new Pen(Color.FromArgb(110, 196, 158, 92), 1f)) {
       Spaced(g, "SHADOW OF ROME", subFont, faint, 92, 62, 3f);

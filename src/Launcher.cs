@@ -431,7 +431,7 @@ internal partial class Launcher : Form
         ClientSize = new Size(960, TitleH + 540);   // content stays in the same place without a title bar
 
         // Ash falls on a 40 ms timer, which also keeps the fire up to date.
-        for (int ak = 0; ak < Cinders.Length; ak++) { Cinders[ak] = NewAsh(); Cinders[ak].Y = (float)(rnd.NextDouble() * 540); }
+        for (int i = 0; i < Cinders.Length; i++) { Cinders[i] = NewAsh(); Cinders[i].Y = (float)(rnd.NextDouble() * 540); }
         var t = new Timer { Interval = 40 };
 
         // The fire updates even when minimized or with ash off. Ash steps and repaints only when

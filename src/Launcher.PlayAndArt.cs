@@ -323,7 +323,7 @@ partial class Launcher : Form {
         w.Write(22050); w.Write(44100); w.Write((short)2); w.Write((short)16);
         w.Write(0x61746164u); w.Write(n * 2);
         for (int i = 0; i < n; i++) {
-            double t = (double)i / 22050.0;
+            double t = i / 22050.0;
             // short attack guard, then whatever decay the sound asked for
             double v = wave(t) * Math.Min(1.0, t * 2000.0);
             // Clamped before scaling so 1.0 becomes 32767 and cannot overflow a short.
@@ -366,7 +366,7 @@ partial class Launcher : Form {
     static GraphicsPath RomeSkyline() {
         GraphicsPath p = new GraphicsPath();
         // The fixed seed draws the same skyline on every run.
-        System.Random rnd = new System.Random(11);
+        Random rnd = new Random(11);
         List<PointF> pts = new List<PointF>();
         pts.Add(new PointF(0, 540));
         float x = 0;

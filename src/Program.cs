@@ -315,8 +315,7 @@ internal partial class Launcher : Form
         var parts = new List<string>();
         string[] keys = list.Split(',');
         for (int i = 0; i < keys.Length; i++) {
-            string key = keys[i];
-            parts.Add(KeyLabel(key));
+            parts.Add(KeyLabel(keys[i]));
         }
         return String.Join(" / ", parts.ToArray());
     }
@@ -492,8 +491,7 @@ internal partial class Launcher : Form
         if (!mapPad && k == Keys.Back) { swallow = k; CancelCapture(); return; }
         // For the controller, only Esc, Up and Down leave capture. Any other key just repeats the
         // prompt.
-        bool cancel = mapPad && (k == Keys.Escape || k == Keys.Up || k == Keys.Down);
-        if (cancel) { CancelCapture(); return; }
+        if (mapPad && (k == Keys.Escape || k == Keys.Up || k == Keys.Down)) { CancelCapture(); return; }
         if (mapPad) { message = "PRESS A BUTTON ON THE CONTROLLER  ·  ESC CANCELS"; Invalidate(); return; }
         // Keys.Menu is ALT itself. It is let through so that Refused reports why ALT is kept free.
         if ((keyData & Keys.Alt) != 0 && k != Keys.Menu) {
